@@ -44,7 +44,7 @@ namespace SpawnTracker
         public static string KeyFor(SpawnerKind kind, Vector3 pos)
         {
             return string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}:{3}",
-                kind == SpawnerKind.CreatureSpawner ? "C" : "A",
+                kind == SpawnerKind.Creature ? "C" : "A",
                 Mathf.RoundToInt(pos.x * 2f),
                 Mathf.RoundToInt(pos.y),
                 Mathf.RoundToInt(pos.z * 2f));
@@ -134,7 +134,7 @@ namespace SpawnTracker
             return string.Join("\t", new[]
             {
                 r.Key,
-                r.Kind == SpawnerKind.CreatureSpawner ? "C" : "A",
+                r.Kind == SpawnerKind.Creature ? "C" : "A",
                 string.Join("|", r.Prefabs),
                 r.Position.x.ToString("R", CultureInfo.InvariantCulture),
                 r.Position.y.ToString("R", CultureInfo.InvariantCulture),
@@ -161,7 +161,7 @@ namespace SpawnTracker
                 return new SpawnRecord
                 {
                     Key = t[0],
-                    Kind = t[1] == "C" ? SpawnerKind.CreatureSpawner : SpawnerKind.Location,
+                    Kind = t[1] == "C" ? SpawnerKind.Creature : SpawnerKind.Area,
                     Prefabs = t[2].Length > 0 ? t[2].Split('|') : new string[0],
                     Position = new Vector3(
                         float.Parse(t[3], CultureInfo.InvariantCulture),

@@ -523,7 +523,7 @@ namespace SpawnTracker
             record.Status = blockers.Count == 0
                 ? Texts.Get("ready")
                 : Texts.Get("ready_blocked", string.Join(", ", blockers.ToArray()));
-            record.State = blockers.Count == 0 ? SpawnState.Potential : SpawnState.Waiting;
+            record.State = blockers.Count == 0 ? SpawnState.Ready : SpawnState.Waiting;
         }
 
         private static List<string> CreatureSpawnerBlockers(CreatureSpawner spawner, float distance)
@@ -628,7 +628,7 @@ namespace SpawnTracker
             else if (known)
             {
                 record.Status = Texts.Get("next_in", FormatTime(secondsLeft), counts);
-                record.State = secondsLeft <= 4f ? SpawnState.Potential : SpawnState.Waiting;
+                record.State = secondsLeft <= 4f ? SpawnState.Ready : SpawnState.Waiting;
             }
             else if (!view.IsOwner())
             {
