@@ -37,7 +37,8 @@ public abstract class WorldTest : IDisposable
     {
         Plugin = Plugin ?? Host.Start();
         Host.Frame(Plugin);
-        return Host.Screen().SkipWhile(text => !text.StartsWith("Nearby spawners")).Skip(1).ToList();
+        // List lines start with the distance, right-aligned; the header and labels do not.
+        return Host.Screen().Where(text => text.StartsWith(" ")).ToList();
     }
 
     protected static bool Drawn(string text, Color color) =>
