@@ -57,11 +57,10 @@ namespace BepInEx.Configuration
         }
     }
 
-    public abstract class ConfigEntryBase
+    public class ConfigEntryBase
     {
         public ConfigDefinition Definition;
         public ConfigDescription Description;
-        public abstract object BoxedValue { get; }
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -87,8 +86,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override object BoxedValue => _value;
 
         internal ConfigEntry(ConfigDefinition definition, T value, ConfigDescription description)
         {

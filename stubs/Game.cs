@@ -270,8 +270,10 @@ public class SpawnArea : MonoBehaviour
     public float m_triggerDistance = 60f;
     public float m_spawnIntervalSec = 30f;
     private ZNetView m_nview;
-    // Seconds since the last spawn; the host sets it.
+    // Seconds since the last spawn; read and set only through reflection.
+#pragma warning disable CS0414
     private float m_spawnTimer = 0f;
+#pragma warning restore CS0414
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 }
@@ -305,8 +307,6 @@ public class Minimap
         public string m_name;
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
         public Sprite m_icon;
         public Image m_iconElement = new Image();
         public PinNameData m_NamePinData;
@@ -317,7 +317,7 @@ public class Minimap
     // A pin made with an empty name gets no name label.
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked };
+        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos };
         if (!string.IsNullOrEmpty(name))
         {
             pin.m_NamePinData = new PinNameData();

@@ -128,7 +128,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         F8 = 289,
         F9 = 290
     }
@@ -155,8 +154,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public class Object
@@ -237,7 +235,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -276,14 +273,12 @@ namespace UnityEngine
     public class Texture2D : Object
     {
         public readonly int width;
-        public readonly int height;
         public FilterMode filterMode;
         private Color[] _pixels;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
-            this.height = height;
             _pixels = new Color[width * height];
         }
 
@@ -300,12 +295,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture;
-        public Rect rect;
-        public Vector2 pivot;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot };
+            return new Sprite { texture = texture };
         }
     }
 
@@ -377,7 +370,6 @@ namespace UnityEngine
             public Rect rect;
             public string text;
             public Color color;
-            public bool on;
             public bool enabled;
         }
 
@@ -389,9 +381,9 @@ namespace UnityEngine
         // A click the host queues at a screen point; the enabled toggle under it takes it.
         public static Vector2? click;
 
-        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, false);
+        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text);
 
-        public static void Box(Rect position, GUIContent content) => Record("Box", position, content.text, false);
+        public static void Box(Rect position, GUIContent content) => Record("Box", position, content.text);
 
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style)
         {
@@ -400,13 +392,13 @@ namespace UnityEngine
                 value = !value;
                 click = null;
             }
-            Record("Toggle", position, text, value);
+            Record("Toggle", position, text);
             return value;
         }
 
-        private static void Record(string kind, Rect rect, string text, bool on)
+        private static void Record(string kind, Rect rect, string text)
         {
-            drawn.Add(new Drawn { kind = kind, rect = rect, text = text, color = color, on = on, enabled = enabled });
+            drawn.Add(new Drawn { kind = kind, rect = rect, text = text, color = color, enabled = enabled });
         }
     }
 }
