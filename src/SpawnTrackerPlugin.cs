@@ -608,7 +608,7 @@ namespace SpawnTracker
             {
                 // The remaining time is the interval minus the elapsed spawn timer, floored at
                 // zero. Example: interval 30 with timer 26 gives 4 seconds, which the state below
-                // marks as potential.
+                // marks as ready.
                 secondsLeft = Mathf.Max(0f, area.m_spawnIntervalSec - SpawnAreaTimer(area));
                 known = true;
                 _ownedTimers.Add(new KeyValuePair<string, float>(record.Key, secondsLeft));
