@@ -49,7 +49,7 @@ public class CreatureSpawnerTests : WorldTest
         // their radii; E is as close to D but in another group.
         float[] xs = { 0f, 6f, 12f, 18.5f, 24f };
         float[] radii = { 3f, 3f, 3f, 3.5f, 3.5f };
-        CreatureSpawner[] spawners = xs.Select((x, i) => Host.Spawner("Skeleton", new Vector3(x, 0f, 20f), 5f)).ToArray();
+        CreatureSpawner[] spawners = xs.Select(x => Host.Spawner("Skeleton", new Vector3(x, 0f, 20f), 5f)).ToArray();
         for (int i = 0; i < spawners.Length; i++)
         {
             spawners[i].m_spawnGroupID = i < 4 ? 1 : 2;
