@@ -77,6 +77,23 @@ public class NotificationTests : WorldTest
     {
         CreatureSpawner[] spawners = { SeenDeadFarAway(150f), SeenDeadFarAway(120f), SeenDeadFarAway(130f), SeenDeadFarAway(40f) };
         spawners[2].m_spawnGroupRadius = 5f;
+        SeeLeaveAndWait(spawners);
+        Assert.Equal(new[] { "TopLeft: 2× Skeleton can respawn (120 m away)" }, Messages());
+        List();
+        Assert.Empty(Messages());
+
+        // A new countdown seen at the spawner arms it again.
+        SeeLeaveAndWait(SeenDeadFarAway(120f));
+        Assert.Equal(new[] { "TopLeft: Skeleton can respawn (120 m away)" }, Messages());
+
+        Setting<bool>("5 - Notifications", "OnReadyFar").Value = false;
+        SeeLeaveAndWait(SeenDeadFarAway(120f));
+        Assert.Empty(Messages());
+    }
+
+    // The spawners are seen, left behind, and their one-minute countdowns run out.
+    private void SeeLeaveAndWait(params CreatureSpawner[] spawners)
+    {
         List();
         foreach (CreatureSpawner spawner in spawners)
         {
@@ -85,25 +102,6 @@ public class NotificationTests : WorldTest
         List();
         ZNet.instance.m_time += TimeSpan.FromMinutes(1);
         List();
-        Assert.Equal(new[] { "TopLeft: 2× Skeleton can respawn (120 m away)" }, Messages());
-        List();
-        Assert.Empty(Messages());
-
-        // A new countdown seen at the spawner arms it again.
-        SeenDeadFarAway(120f);
-        List();
-        Object.Destroy(CreatureSpawner.FindObjectsByType<CreatureSpawner>(FindObjectsSortMode.None)[0].gameObject);
-        ZNet.instance.m_time += TimeSpan.FromMinutes(1);
-        List();
-        Assert.Equal(new[] { "TopLeft: Skeleton can respawn (120 m away)" }, Messages());
-
-        Setting<bool>("5 - Notifications", "OnReadyFar").Value = false;
-        SeenDeadFarAway(120f);
-        List();
-        Object.Destroy(CreatureSpawner.FindObjectsByType<CreatureSpawner>(FindObjectsSortMode.None)[0].gameObject);
-        ZNet.instance.m_time += TimeSpan.FromMinutes(1);
-        List();
-        Assert.Empty(Messages());
     }
 
     [Fact]
