@@ -308,8 +308,11 @@ namespace SpawnTracker
                 return;
             }
 
-            existing.LastAliveTicks = incoming.LastAliveTicks;
-            existing.AliveLastSeen = incoming.AliveLastSeen;
+            if (newer)
+            {
+                existing.LastAliveTicks = incoming.LastAliveTicks;
+                existing.AliveLastSeen = incoming.AliveLastSeen;
+            }
             existing.SpawnedBefore = incoming.SpawnedBefore;
             existing.RespawnMinutes = incoming.RespawnMinutes;
             existing.Grouped = incoming.Grouped;
