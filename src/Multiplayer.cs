@@ -122,9 +122,7 @@ namespace SpawnTracker
                 _nextTimers = Time.time + TimersInterval;
                 if (inWorld && _cfg.ShareNestTimers.Value && ownedTimers.Count > 0)
                 {
-                    // Target 0 is passed as the target of routed calls for the timer and record
-                    // broadcasts.
-                    rpc.InvokeRoutedRPC(0L, TimersRpc, PackTimers(ownedTimers));
+                    rpc.InvokeRoutedRPC(ZRoutedRpc.Everybody, TimersRpc, PackTimers(ownedTimers));
                 }
             }
 
@@ -135,7 +133,7 @@ namespace SpawnTracker
                 {
                     List<SpawnRecord> batch = Changed.Where(_memory.Records.ContainsKey)
                         .Select(k => _memory.Records[k]).ToList();
-                    SendRecords(rpc, 0L, batch);
+                    SendRecords(rpc, ZRoutedRpc.Everybody, batch);
                 }
                 // Cleared even when nothing was sent, so changes made while alone or with sharing
                 // off are not sent later.
