@@ -7,14 +7,13 @@ using UnityEngine;
 
 namespace SpawnTracker
 {
-    // World-scoped memory of the triggers we have graded.
+    // World-scoped memory of the spawners we have seen.
     //
-    // Those live on LocationProxy instances, and a LocationProxy is a global
-    // prefab that only exists while something is near it, so the proxies
-    // themselves cannot be the memory. This is what lets buildings that do not
-    // respawn be shown as "Depleted" from the first Period instead of being
-    // invisible for as long as nobody is close enough to have that instance
-    // loaded.
+    // A spawner only exists while its zone is loaded near a player, so the
+    // live spawners themselves cannot be the memory. This is what lets
+    // spawners that do not respawn be shown as dead, and far ones stay on the
+    // map, instead of being invisible for as long as nobody is close enough
+    // to have them loaded.
     //
     // The world uid is in the filename.
     internal class SpawnMemory
@@ -28,17 +27,16 @@ namespace SpawnTracker
         public readonly Dictionary<string, SpawnRecord> Records = new Dictionary<string, SpawnRecord>();
         public long WorldUid { get; private set; }
 
-        // Shortly after a world is opened the game is still spawning what it
-        // is about to spawn, and an empty area then is the gap good ground is
-        // preferred for rather than a fact about the generation. A record
-        // formed inside this window does not get the benefit of the doubt, so
-        // an unfilled Preferred Seed spot from yesterday is not dragged back
-        // to blue just because the game has a second to catch up.
+        // Shortly after a world is opened the game is still loading the
+        // spawners around the player, and one missing from the scan then is
+        // not yet a fact. A remembered record is not forgotten inside this
+        // window, so a spawner from the last visit is not dropped just
+        // because the game has a second to catch up.
         public float LoadedAt { get; private set; }
 
-        // One spawner per triggering object, for as long as its position does not
-        // change. Two spawners at one spot would both grade that spot every
-        // Period and show two circles on it. Rounded to half a metre across
+        // One record per spawner, for as long as its position does not
+        // change. Two records for one spawner would both be shown and put two
+        // pins on it. Rounded to half a metre across
         // and a metre up so a restart that repositions an instance by a
         // centimetre counts as the same one.
         public static string KeyFor(SpawnerKind kind, Vector3 pos)
@@ -83,15 +81,15 @@ namespace SpawnTracker
 
         public void MarkDirty()
         {
-            // Grouped updates come by the dozen on a fresh world. Writing the
-            // whole file for each one would make opening the map the expensive
-            // part; a flat every ten seconds is enough and is still well inside
-            // the loss an unexpected quit is allowed to cost.
+            // Changes come by the dozen on a fresh world. Writing the whole
+            // file for each one would make the scan the expensive part; one
+            // write ten seconds after the first change is enough and is still
+            // well inside the loss an unexpected quit is allowed to cost.
             if (!_dirty) _saveAt = Time.time + SaveDelay;
             _dirty = true;
         }
 
-        // Called every frame the map is up. Nothing to do when nothing changed.
+        // Called every frame while a world is open. Nothing to do when nothing changed.
         public void Tick(bool save)
         {
             if (_dirty && save && Time.time >= _saveAt) Save();
@@ -170,10 +168,9 @@ namespace SpawnTracker
                     RespawnMinutes = float.Parse(t[6], CultureInfo.InvariantCulture),
                     LastAliveTicks = long.Parse(t[7], CultureInfo.InvariantCulture),
                     AliveLastSeen = t[8] == "1",
-                    // These travel in the file, so a scan that comes up empty
-                    // the next time the proxies are loaded does not re-arm a
-                    // ready notification or re-grade a conquered spot for a
-                    // rig that is simply not nearby any more. The grouped flag
+                    // These travel in the file, so a spawner that is simply
+                    // not nearby any more still counts as having spawned and
+                    // does not re-arm a ready notification. The grouped flag
                     // is optional so a file written before it existed still reads.
                     SpawnedBefore = t[9] == "1",
                     NotifiedReady = t[10] == "1",
